@@ -214,7 +214,7 @@ namespace LanmeLio.CoolCheck
                     "Slowed down by " + Fx.Pct(r.DropPct) + " under load", body) { Value = "−" + Fx.Pct(r.DropPct) });
             }
 
-            if (r.Temp == TempState.Ok)
+            if (r.Temp == TempState.Real)
             {
                 // 95 °C and above is Bad and 85 °C and above is Warn; the body text uses the same
                 // cut-offs.
@@ -228,7 +228,7 @@ namespace LanmeLio.CoolCheck
             else
             {
                 items.Add(new Item(Tone.Neutral, "CPU temperature not available",
-                    (r.Temp == TempState.Static
+                    (r.Temp == TempState.Absent
                         ? "Windows only offers a board sensor (ACPI) here, and it didn't follow the processor load, so it isn't used. "
                         : "Windows does not report it on this PC. ")
                     + "The verdict is based on the measured speed, which shows throttling just as well. Tip: run LibreHardwareMonitor or HWiNFO in the background to see CPU temperatures here.") { Glyph = "\uE9CA" });
@@ -448,7 +448,7 @@ namespace LanmeLio.CoolCheck
             // result was built from.
             pairs.Add(Kv("Speed measured by", r.SpeedFromCounter ? "Windows processor counters" : "Work done per second"));
             // Without a named source an OK reading is labelled as the ACPI thermal zone.
-            pairs.Add(Kv("CPU temperature", r.Temp == TempState.Ok ? (run.TempSource ?? "ACPI thermal zone") : "Not reported to Windows on this PC"));
+            pairs.Add(Kv("CPU temperature", r.Temp == TempState.Real ? (run.TempSource ?? "ACPI thermal zone") : "Not reported to Windows on this PC"));
             if (Sample.Valid(r.GpuPeak)) pairs.Add(Kv("GPU temperature", Fx.DegUnit(r.GpuBefore) + " before · peak " + Fx.DegUnit(r.GpuPeak) + (Sample.Valid(r.GpuFan) ? " · fan up to " + Fx.Deg(r.GpuFan) + " rpm" : "")));
             // These percentages are of the base clock, not of the starting speed that DropPct is
             // measured against.

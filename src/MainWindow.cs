@@ -909,7 +909,7 @@ namespace LanmeLio.CoolCheck {
                 resSustained.Set(Fx.Deg(100 - res.DropPct), "%", "Of the start speed, " + (res.Seconds >= 59 ? "last 30 s." : "at the end."), DropTone(res));
             }
             resSustained.Fraction = Math.Max(0, Math.Min(1, 1 - res.DropPct / 100));
-            if (res.Temp == CpuTemp.Measured) {
+            if (res.Temp == TempState.Real) {
                 string sub = "Average " + Fx.DegUnit(res.AvgTemp) + (Sample.Valid(res.IdleTemp) ? " · " + Fx.DegUnit(res.IdleTemp) + " before" : "") + ".";
                 resPeak.Set(Fx.Deg(res.PeakTemp), "°C", sub, TempTone(res.PeakTemp));
                 resPeak.Fraction = Math.Min(1, res.PeakTemp / 100);
@@ -947,7 +947,7 @@ namespace LanmeLio.CoolCheck {
             cards.Add(historyCard);
             cards.Add(details);
 
-            start.Set(res.Verdict == Verdict.Good ? "Test again any time" : "Test again after cleaning",
+            start.Set(res.Verdict == Verdict.Cool ? "Test again any time" : "Test again after cleaning",
                 "Results are saved on this PC, so you can compare before and after. Use the same test length for a fair comparison.",
                 null, null, false, null);
             cards.Add(start);
