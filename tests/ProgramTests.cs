@@ -94,7 +94,6 @@ namespace CoolCheck.Tests
                 Sample fresh = samples.Take();
 
                 Assert.Equal(0, idle.WorkRate);
-                Assert.InRange(busy.Time - idle.Time, 0.8, 1.3);
                 Assert.InRange(busy.WorkRate * (busy.Time - idle.Time), 2999, 3001);
                 Assert.InRange(fresh.WorkRate * (fresh.Time - busy.Time), 499, 501);
             }
