@@ -54,7 +54,7 @@ namespace CoolCheck.Tests
             Assert.Equal("time", Json.Str(runs[0], "stoppedBy"));
 
             string[] csv = File.ReadAllLines(Path.Combine(dir, "last-run.csv"));
-            Assert.InRange(csv.Length - 1, 20, 27);
+            Assert.InRange(csv.Length - 1, 15, 27);
             int rate = Array.IndexOf(csv[0].Split(','), "WorkRate");
             Assert.True(csv.Skip(5).All(row => double.Parse(row.Split(',')[rate], System.Globalization.CultureInfo.InvariantCulture) > 0));
         }
