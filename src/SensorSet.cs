@@ -43,10 +43,10 @@ namespace LanmeLio.CoolCheck
         public static SensorSet Open()
         {
             var s = new SensorSet(GpuSensor.Open());
-            var perf = Rows(PerfQuery, true).FirstOrDefault();
+            var perf = Wmi.Query(Cimv2, PerfQuery, 2000).FirstOrDefault();
             s.HasPerf = Wmi.Str(perf, "PercentProcessorPerformance") != null;
             s.HasPerfLimit = Wmi.Str(perf, "PercentPerformanceLimit") != null;
-            var zones = Rows(ZoneQuery, true);
+            var zones = Wmi.Query(Cimv2, ZoneQuery, 2000);
             s.zoneNames = zones.Select(r => Wmi.Str(r, "Name")).Where(n => n != null)
                                .OrderBy(n => n, StringComparer.Ordinal).Distinct().ToArray();
             s.HasPassive = zones.Any(r => Wmi.Str(r, "PercentPassiveLimit") != null);
@@ -58,7 +58,7 @@ namespace LanmeLio.CoolCheck
         {
             var s = new Sample { Zones = Enumerable.Repeat(double.NaN, ZoneCount).ToArray() };
 
-            var perf = Rows(PerfQuery, false).FirstOrDefault();
+            var perf = Rows(PerfQuery).FirstOrDefault();
             if (perf != null)
             {
                 s.PerfPct = Wmi.Num(perf, "PercentProcessorPerformance");
@@ -68,7 +68,7 @@ namespace LanmeLio.CoolCheck
                 s.PerfLimitFlags = Bits(Wmi.Num(perf, "PerformanceLimitFlags"));
             }
 
-            foreach (var row in Rows(ZoneQuery, false))
+            foreach (var row in Rows(ZoneQuery))
             {
                 // A zone that appeared after Open has no slot, but its limits still count.
                 int i = Array.IndexOf(zoneNames, Wmi.Str(row, "Name"));
@@ -92,16 +92,11 @@ namespace LanmeLio.CoolCheck
 
         private static int Bits(double v) { return Sample.Valid(v) ? unchecked((int)(long)v) : 0; }
 
-        // Missing counters are normal. Anything else is logged when the set is opened; while
-        // sampling it only leaves that reading NaN.
-        private static List<Dictionary<string, object>> Rows(string wql, bool log)
+        // While sampling, a failed query only leaves its readings NaN.
+        private static List<Dictionary<string, object>> Rows(string wql)
         {
             try { return Wmi.Query(Cimv2, wql, 2000); }
-            catch (Exception ex)
-            {
-                if (log) KitProgram.LogError(ex);
-                return new List<Dictionary<string, object>>();
-            }
+            catch (Exception) { return new List<Dictionary<string, object>>(); }
         }
 
         public void Dispose()

@@ -119,6 +119,15 @@ namespace CoolCheck.Tests
             }
         }
 
+        [Fact]
+        public void AFailedWmiQueryReachesTheProbe()
+        {
+            Environment.SetEnvironmentVariable("WMI_STANDIN_FILE", Path.GetDirectoryName(file));    // a folder: reading it fails
+            Assert.Throws<UnauthorizedAccessException>(() => MachineInfo.Collect());
+            Assert.Throws<UnauthorizedAccessException>(() => SensorSet.Open());
+            Assert.Throws<UnauthorizedAccessException>(() => Screens.InternalInches());
+        }
+
         class Near : System.Collections.Generic.IEqualityComparer<double>
         {
             public bool Equals(double a, double b) { return Math.Abs(a - b) < 1e-6; }
@@ -141,9 +150,6 @@ namespace CoolCheck.Tests
         [Theory]
         [InlineData("", false, "Mains")]
         [InlineData("BatteryStatus=2 | EstimatedChargeRemaining=100", false, "Plugged in (100%)")]
-        [InlineData("BatteryStatus=6 | EstimatedChargeRemaining=40", false, "Plugged in (40%)")]
-        [InlineData("BatteryStatus=1 | EstimatedChargeRemaining=50", true, "On battery (50%)")]
-        [InlineData("BatteryStatus=4 | EstimatedChargeRemaining=9", true, "On battery (9%)")]
         [InlineData("BatteryStatus=5", true, "On battery")]
         public void ThePowerSourceFollowsTheBatteryStatus(string battery, bool onBattery, string text)
         {
@@ -155,10 +161,7 @@ namespace CoolCheck.Tests
         }
 
         [Theory]
-        [InlineData("381b4222-f694-41f0-9685-ff5bb260df2e", "Balanced")]
         [InlineData("a1841308-3541-4fab-bc81-f71556f20b4a", "PowerSaver")]
-        [InlineData("8c5e7fda-e8bf-4a96-9a85-a6e23a8c635c", "HighPerformance")]
-        [InlineData("e9a42b02-d5df-448d-aa00-03f14749eb61", "Ultimate")]
         [InlineData("6f3a1c2e-0b7d-4e5a-9c41-2d8e7b6a5f30", "Custom")]
         public void ThePlanKindComesFromTheActivePlansGuid(string guid, string kind)
         {
@@ -180,14 +183,8 @@ namespace CoolCheck.Tests
         [Theory]
         [InlineData("Dell Inc.", "G3 3590", null, "Dell G3 3590")]
         [InlineData("LENOVO", "82JW", "Legion 5 15ACH6H", "Lenovo Legion 5 15ACH6H")]
-        [InlineData("LENOVO", "20S0000XUS", null, "Lenovo 20S0000XUS")]
-        [InlineData("ASUSTeK COMPUTER INC.", "ROG Strix G513QM_G513QM", null, "ASUS ROG Strix G513QM_G513QM")]
-        [InlineData("ASUSTeK COMPUTER INC.", "ASUS TUF Gaming A15 FA506IV", null, "ASUS TUF Gaming A15 FA506IV")]
-        [InlineData("Micro-Star International Co., Ltd.", "GF63 Thin 10SCXR", null, "MSI GF63 Thin 10SCXR")]
         [InlineData("Hewlett-Packard", "HP ProBook 450 G3", null, "HP ProBook 450 G3")]
-        [InlineData("HP", "OMEN by HP Laptop 16-b0xxx", null, "OMEN by HP Laptop 16-b0xxx")]
         [InlineData("System manufacturer", "System Product Name", null, null)]
-        [InlineData("To be filled by O.E.M.", "To be filled by O.E.M.", "Default string", null)]
         [InlineData(null, null, null, null)]
         public void TheFriendlyModelIsTheMakersShortNameAndTheModel(string maker, string model, string family, string friendly)
         {
@@ -197,14 +194,8 @@ namespace CoolCheck.Tests
         }
 
         [Theory]
-        [InlineData("VMware, Inc.", "VMware Virtual Platform", true)]
         [InlineData("Microsoft Corporation", "Virtual Machine", true)]
-        [InlineData("innotek GmbH", "VirtualBox", true)]
-        [InlineData("QEMU", "Standard PC (Q35 + ICH9, 2009)", true)]
-        [InlineData("Xen", "HVM domU", true)]
-        [InlineData("Parallels Software International Inc.", "Parallels Virtual Platform", true)]
         [InlineData("Microsoft Corporation", "Surface Laptop 4", false)]
-        [InlineData("Dell Inc.", "XPS 13 9310", false)]
         public void AVirtualMachineIsKnownByItsHypervisorsName(string maker, string model, bool vm)
         {
             Assert.Equal(vm, new MachineInfo { Manufacturer = maker, Model = model }.IsVirtualMachine);

@@ -11,7 +11,7 @@ namespace LanmeLio.Kit
     {
         public const string Site = "https://lanmelio.com";
 
-        /// <summary>https://lanmelio.com/go/PAGE?k=v&amp;k2=v2, URL-encoded; pairs with a null value are left out.</summary>
+        /// <summary>https://lanmelio.com/go/PAGE?k=v&amp;k2=v2, URL-encoded.</summary>
         public static string Go(string page, Dictionary<string, string> pairs)
         {
             var sb = new StringBuilder(Site + "/go/" + Uri.EscapeDataString(page));
@@ -19,7 +19,6 @@ namespace LanmeLio.Kit
             if (pairs != null)
                 foreach (KeyValuePair<string, string> kv in pairs)
                 {
-                    if (kv.Value == null) continue;
                     sb.Append(sep).Append(Uri.EscapeDataString(kv.Key)).Append('=').Append(Uri.EscapeDataString(kv.Value));
                     sep = '&';
                 }
@@ -35,7 +34,6 @@ namespace LanmeLio.Kit
         public static Dictionary<string, string> Machine(MachineInfo m)
         {
             var d = new Dictionary<string, string>();
-            if (m == null) return d;
             if (m.Manufacturer != null) d["maker"] = m.Manufacturer;
             if (m.Model != null) d["model"] = m.Model;
             return d;

@@ -92,44 +92,24 @@ namespace LanmeLio.Kit
         public static MachineInfo Collect()
         {
             var m = new MachineInfo();
-            try
+            var cs = First("SELECT Manufacturer, Model, SystemFamily, PCSystemType FROM Win32_ComputerSystem");
+            m.Manufacturer = Text(cs, "Manufacturer");
+            m.Model = Text(cs, "Model");
+            m.Family = Text(cs, "SystemFamily");
+            m.HasBattery = Wmi.Query(Cimv2, "SELECT Name FROM Win32_Battery", 2000).Count > 0;
+            m.IsLaptop = Zero(Wmi.Num(cs, "PCSystemType")) == 2 || m.HasBattery;
+            m.OsName = Text(First("SELECT Caption FROM Win32_OperatingSystem"), "Caption");
+
+            // A PC with two sockets lists a row each.
+            var cpus = Wmi.Query(Cimv2, "SELECT Name, NumberOfCores, NumberOfLogicalProcessors, MaxClockSpeed FROM Win32_Processor", 3000);
+            if (cpus.Count > 0)
             {
-                var cs = First("SELECT Manufacturer, Model, SystemFamily, PCSystemType, TotalPhysicalMemory FROM Win32_ComputerSystem");
-                m.Manufacturer = Text(cs, "Manufacturer");
-                m.Model = Text(cs, "Model");
-                m.Family = Text(cs, "SystemFamily");
-                m.TotalRamBytes = (long)Zero(Wmi.Num(cs, "TotalPhysicalMemory"));
-
-                // The product's Name is its code; Lenovo's Version is the readable name that older
-                // models leave out of SystemFamily.
-                var product = First("SELECT Name, Version FROM Win32_ComputerSystemProduct");
-                m.ProductCode = Real(Text(product, "Name")) ?? m.Model;
-                if (Real(m.Family) == null && ShortMaker(m.Manufacturer) == "Lenovo") m.Family = Real(Text(product, "Version"));
-
-                m.HasBattery = Wmi.Query(Cimv2, "SELECT Name FROM Win32_Battery", 2000).Count > 0;
-                m.IsLaptop = Zero(Wmi.Num(cs, "PCSystemType")) == 2 || m.HasBattery;
-
-                var os = First("SELECT Caption, Version, BuildNumber, OSArchitecture FROM Win32_OperatingSystem");
-                m.OsName = Text(os, "Caption");
-                m.OsVersion = Text(os, "Version");
-                m.OsBuild = (int)Zero(Wmi.Num(os, "BuildNumber"));
-                m.Is64BitOs = (Text(os, "OSArchitecture") ?? "").Contains("64");
-
-                // A PC with two sockets lists a row each.
-                var cpus = Wmi.Query(Cimv2, "SELECT Name, NumberOfCores, NumberOfLogicalProcessors, MaxClockSpeed FROM Win32_Processor", 3000);
-                if (cpus.Count > 0)
-                {
-                    m.CpuName = Text(cpus[0], "Name");
-                    m.CpuCores = (int)cpus.Sum(r => Zero(Wmi.Num(r, "NumberOfCores")));
-                    m.CpuThreads = (int)cpus.Sum(r => Zero(Wmi.Num(r, "NumberOfLogicalProcessors")));
-                    m.CpuMaxMhz = (uint)cpus.Max(r => Zero(Wmi.Num(r, "MaxClockSpeed")));
-                }
-                m.OsDisplayVersion = DisplayVersion();
+                m.CpuName = Text(cpus[0], "Name");
+                m.CpuCores = (int)cpus.Sum(r => Zero(Wmi.Num(r, "NumberOfCores")));
+                m.CpuThreads = (int)cpus.Sum(r => Zero(Wmi.Num(r, "NumberOfLogicalProcessors")));
+                m.CpuMaxMhz = (uint)cpus.Max(r => Zero(Wmi.Num(r, "MaxClockSpeed")));
             }
-            catch (Exception ex)
-            {
-                KitProgram.LogError(ex);
-            }
+            m.OsDisplayVersion = DisplayVersion();
             return m;
         }
 
