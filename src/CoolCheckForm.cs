@@ -412,7 +412,7 @@ namespace LanmeLio.CoolCheck
             else if (Laptop && HeatProblem)
                 it = new Item(Tone.Info, "Quick fix until it's cleaned: turn off turbo boost", "In Power Options → " + (name ?? "your plan") + " → Change advanced power settings → Processor power management, set \"Maximum processor state\" (plugged in) to 99%. Peak speed drops a little, but the laptop runs much cooler and steadier.");
             else if (plan.Kind == PlanKind.HighPerformance || plan.Kind == PlanKind.Ultimate)
-                it = new Item(Tone.Info, "Power plan: " + name, "This plan keeps the processor at high clocks even for light work, which adds heat. Balanced is just as fast under load and runs cooler.");
+                it = new Item(Tone.Info, "Power plan: " + (name ?? (plan.Kind == PlanKind.Ultimate ? "Ultimate Performance" : "High performance")), "This plan keeps the processor at high clocks even for light work, which adds heat. Balanced is just as fast under load and runs cooler.");
             else
                 it = new Item(Tone.Good, "Power plan: " + (name ?? "Balanced"), plan.Kind == PlanKind.Balanced ? "Balanced is the right plan for most people: full speed when needed, cool when idle." : "A maker's own plan. If you see throttling, compare with Windows' Balanced plan.");
             // Good plan cards carry no glyph; the others get the settings glyph.

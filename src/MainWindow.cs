@@ -863,7 +863,7 @@ namespace LanmeLio.CoolCheck {
         static double[] Smoothed(double[] v) {
             var o = new double[v.Length];
             for (int i = 0; i < v.Length; i++) {
-                var n = v.Skip(Math.Max(0, i - 2)).Take(5).Where(Sample.Valid).ToList();
+                var n = v.Skip(Math.Max(0, i - 2)).Take(Math.Min(i, 2) + 3).Where(Sample.Valid).ToList();
                 o[i] = n.Count == 0 ? double.NaN : n.Average();
             }
             return o;
@@ -940,7 +940,8 @@ namespace LanmeLio.CoolCheck {
             advice.SetItems(adv.Recommendations());
             cards.Add(advice);
 
-            FillHistory(true);
+            // The newest entry is this test unless it was not saved and is still the previous one.
+            FillHistory(History.FirstOrDefault() != previous);
             historyCard.Span = 6;
             details.Clear();
             foreach (var kv in adv.Details()) details.Add(kv.Key, kv.Value);
