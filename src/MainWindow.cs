@@ -664,8 +664,8 @@ namespace LanmeLio.CoolCheck {
             // The heat stop is armed only if no zone read 92 °C or more at idle, or there was no
             // idle reading at all. A sensor already near the limit before any load would otherwise
             // end the test on its first sample.
-            bool wasHot = !Sample.Valid(idleC) || idleC < 92;
-            if (Sample.Valid(maxC) && maxC >= 97 && wasHot) stop = "heat";
+            bool heatStopArmed = !Sample.Valid(idleC) || idleC < 92;
+            if (Sample.Valid(maxC) && maxC >= 97 && heatStopArmed) stop = "heat";
             var pw = PowerInfo.Read();
             if (stop == null && pw.OnBattery && pw.BatteryPercent >= 0 && pw.BatteryPercent < 20) stop = "battery";
             // The 0.3 s tolerance lets a sample arriving just before the planned end finish the
@@ -721,22 +721,22 @@ namespace LanmeLio.CoolCheck {
             }
 
             Program.Dump(r);
-            var res2 = Analyzer.Analyze(r);
+            var result = Analyzer.Analyze(r);
             // The run's classification replaces the window's only when the zone count still
             // matches.
             if (r.Kinds.Length == zoneKinds.Length) zoneKinds = (ZoneKind[])r.Kinds.Clone();
-            realResult = res2;
+            realResult = result;
             // The previous entry is taken before the new result is inserted, so findings compare
             // against the last earlier test.
             realPrevious = realHistory.FirstOrDefault();
             // User stops under 45 s are shown but not saved. History is kept newest first and
             // capped at 20 entries.
             if (reason != "user" || r.Elapsed >= 45) {
-                realHistory.Insert(0, HistoryEntry.From(res2));
+                realHistory.Insert(0, HistoryEntry.From(result));
                 if (realHistory.Count > 20) realHistory.RemoveRange(20, realHistory.Count - 20);
                 HistoryStore.Save(realHistory);
             }
-            ShowResults(res2, realPrevious);
+            ShowResults(result, realPrevious);
             ContentReady();
         }
 
@@ -884,7 +884,7 @@ namespace LanmeLio.CoolCheck {
             SetSubtitle(m.DisplayName + " · " + res.VerdictText + (demo ? " · demo" : ""));
 
             var adv = new Advice(res, m, Inches,
-                url => new Action(() => Links.Open(this, url)),
+                url => () => Links.Open(this, url),
                 () => OpenPowerOptions());
 
             var cards = new List<CardBase>();
@@ -955,8 +955,7 @@ namespace LanmeLio.CoolCheck {
 
             if (m.IsLaptop && !string.IsNullOrEmpty(m.FriendlyModel)) {
                 cta.Set("Keep your " + m.FriendlyModel + " running cool", "Fans, cooling pads and thermal paste — plus batteries, chargers and upgrades that fit this exact model.", "Find parts for this model", null);
-                var captured = m;
-                cta.PrimaryAction = new Action(() => Links.Open(this, SiteLinks.Go("laptop", SiteLinks.Machine(captured))));
+                cta.PrimaryAction = () => Links.Open(this, SiteLinks.Go("laptop", SiteLinks.Machine(m)));
                 cards.Add(cta);
             }
             cards.Add(tools);
