@@ -218,8 +218,8 @@ namespace LanmeLio.CoolCheck
             {
                 // 95 °C and above is Bad and 85 °C and above is Warn; the body text uses the same
                 // cut-offs.
-                Tone tone = r.PeakTemp >= 95 ? Tone.Bad : (r.PeakTemp >= 85 ? Tone.Warn : Tone.Good);
-                string body = r.PeakTemp >= 95
+                Tone tone = r.PeakTemp >= Analyzer.HotC ? Tone.Bad : (r.PeakTemp >= 85 ? Tone.Warn : Tone.Good);
+                string body = r.PeakTemp >= Analyzer.HotC
                     ? "That's the limit where processors protect themselves by slowing down (about 95–100 °C)."
                     : (r.PeakTemp >= 85 ? "Hot, but within what processors are built for. Less heat means less fan noise and a longer life." : "Comfortable for a processor under full load.");
                 if (Sample.Valid(r.IdleTemp)) body += " Before the test it was " + Fx.DegUnit(r.IdleTemp) + ".";
@@ -247,7 +247,7 @@ namespace LanmeLio.CoolCheck
                 case Cause.Heat:
                     // 97 °C also appears in Details; the two texts should name the same figure.
                     string h = r.Run.StoppedBy == "heat"
-                        ? "The processor reached " + Fx.DegUnit(97) + ", so we stopped the test to protect it. The cooling can't remove the heat fast enough."
+                        ? "The processor reached " + Fx.DegUnit(Analyzer.StopC) + ", so we stopped the test to protect it. The cooling can't remove the heat fast enough."
                         : "The slowdown came with high temperatures" + (r.PassiveSeconds > 0 ? " and Windows asked the processor to cool off" : "") + ". That is thermal throttling: the cooling can't keep up, so the processor slows itself down.";
                     items.Add(new Item(Tone.Bad, "Cause: heat (thermal throttling)", h));
                     break;
@@ -439,7 +439,7 @@ namespace LanmeLio.CoolCheck
             switch (run.StoppedBy ?? "")
             {
                 case "user": dur += " (stopped early)"; break;
-                case "heat": dur += " (stopped at " + Fx.DegUnit(97) + ")"; break;
+                case "heat": dur += " (stopped at " + Fx.DegUnit(Analyzer.StopC) + ")"; break;
                 case "battery": dur += " (low battery)"; break;
             }
             pairs.Add(Kv("Test length", dur));

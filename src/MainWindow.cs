@@ -92,7 +92,7 @@ namespace LanmeLio.CoolCheck {
         PowerPlan cachedPlan;
 
         MachineInfo Machine { get { return demo ? demoMachine : realMachine; } }
-        double? Inches { get { return demo ? 15.6 : realInches; } }
+        double? Inches { get { return demo ? Demo.Inches : realInches; } }
         List<HistoryEntry> History { get { return demo ? demoHistory : realHistory; } }
 
         /// <summary>
@@ -665,7 +665,7 @@ namespace LanmeLio.CoolCheck {
             // idle reading at all. A sensor already near the limit before any load would otherwise
             // end the test on its first sample.
             bool heatStopArmed = !Sample.Valid(idleC) || idleC < 92;
-            if (Sample.Valid(maxC) && maxC >= 97 && heatStopArmed) stop = "heat";
+            if (Sample.Valid(maxC) && maxC >= Analyzer.StopC && heatStopArmed) stop = "heat";
             var pw = PowerInfo.Read();
             if (stop == null && pw.OnBattery && pw.BatteryPercent >= 0 && pw.BatteryPercent < 20) stop = "battery";
             // The 0.3 s tolerance lets a sample arriving just before the planned end finish the
@@ -784,11 +784,11 @@ namespace LanmeLio.CoolCheck {
             double ambient = ZoneCheck.Max(last, unknown);
 
             progress.Set(
-                last == null ? "Starting the load…" : "Testing · " + Fx.Clock(left) + " left" + (maxC >= 95 ? " · running hot" : ""),
+                last == null ? "Starting the load…" : "Testing · " + Fx.Clock(left) + " left" + (maxC >= Analyzer.HotC ? " · running hot" : ""),
                 r.Demo ? "Demo: a recorded " + Fx.Minutes(r.PlannedSeconds) + " test of a laptop that overheats. In a real test every processor thread runs at full load."
                        : "All " + r.Threads + " processor threads at full load. Fans may get loud — that's normal. " + (!ZoneCheck.NoneUsable(r.Kinds) ? "It stops by itself at 97 °C" + (r.IsLaptop ? " or on battery below 20%" : "") + "." : r.IsLaptop ? "It stops by itself on battery below 20%." : "You can stop it at any time."),
                 Math.Min(1, t / Math.Max(1, r.PlannedSeconds)),
-                maxC >= 95 ? Tone.Warn : Tone.Info);
+                maxC >= Analyzer.HotC ? Tone.Warn : Tone.Info);
 
             bool hasCpuTemp = cpu.Count > 0;
             chart.Title = hasCpuTemp ? "Speed and temperature" : "Speed during the test";
@@ -872,7 +872,7 @@ namespace LanmeLio.CoolCheck {
         /// <summary>
         /// 95 °C and above is bad, 85 °C and above is a warning.
         /// </summary>
-        static Tone TempTone(double c) { return c >= 95 ? Tone.Bad : c >= 85 ? Tone.Warn : Tone.Neutral; }
+        static Tone TempTone(double c) { return c >= Analyzer.HotC ? Tone.Bad : c >= 85 ? Tone.Warn : Tone.Neutral; }
 
         /* ── results view ────────────────────────────────────────────────────── */
 
@@ -985,7 +985,7 @@ namespace LanmeLio.CoolCheck {
                 return true;
             }
             if (res.Run.StoppedBy == "heat") {
-                notice.Set(Tone.Bad, "We stopped the test at " + Fx.DegUnit(97) + " to protect your " + kind + ". Its cooling needs attention — see what to do below.");
+                notice.Set(Tone.Bad, "We stopped the test at " + Fx.DegUnit(Analyzer.StopC) + " to protect your " + kind + ". Its cooling needs attention — see what to do below.");
                 return true;
             }
             if (res.Run.Power != null && res.Run.Power.OnBattery) {

@@ -324,7 +324,7 @@ namespace LanmeLio.CoolCheck
 
 			if (withTemp)
 			{
-				float limitY = Y(95);
+				float limitY = Y(Analyzer.HotC);
 				using (var pen = new Pen(Color.FromArgb(150, Palette.Red), T.F(1.2)))
 				{
 					pen.DashStyle = DashStyle.Dash;
