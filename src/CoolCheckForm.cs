@@ -1,7 +1,6 @@
 using System;
-using System.Diagnostics;
-using System.Runtime.InteropServices;
-using System.Windows.Forms;
+using System.Collections.Generic;
+using System.Linq;
 using LanmeLio.Kit;
 
 namespace LanmeLio.CoolCheck
@@ -9,7 +8,7 @@ namespace LanmeLio.CoolCheck
     /// <summary>One load test: its settings and the samples it collected.</summary>
     internal sealed class TestRun
     {
-        public readonly System.Collections.Generic.List<Sample> Samples = new System.Collections.Generic.List<Sample>();
+        public readonly List<Sample> Samples = new List<Sample>();
         public int PlannedSeconds;
         public double StartClock;
         public DateTime StartedAt;
@@ -62,7 +61,7 @@ namespace LanmeLio.CoolCheck
             // The column is chosen once so every value comes from the same column that
             // SpeedPercent later divides by this baseline.
             bool counter = SpeedFromCounter;
-            var vals = new System.Collections.Generic.List<double>();
+            var vals = new List<double>();
             foreach (Sample s in Samples)
             {
                 // Written as a negated range test so a NaN time also fails it and the sample is
@@ -101,19 +100,19 @@ namespace LanmeLio.CoolCheck
             double baseline = Baseline();
             // Same column choice as Baseline, so the ratio compares like with like.
             bool counter = SpeedFromCounter;
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(Samples, (Sample s) =>
+            return Samples.Select(s =>
             {
                 double v = counter ? s.PerfPct : s.WorkRate;
                 // Example: baseline 2400 and value 1800 give 75. An invalid or non-positive
                 // baseline or value gives NaN for that sample rather than 0.
                 return Sample.Valid(baseline) && baseline > 0 && Sample.Valid(v) && v > 0
                     ? v / baseline * 100d : double.NaN;
-            }));
+            }).ToArray();
         }
 
         public double[] Times()
         {
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(Samples, (Sample s) => s.Time));
+            return Samples.Select(s => s.Time).ToArray();
         }
 
         /// <summary>Re-classifies the temperature zones.</summary>
@@ -123,25 +122,25 @@ namespace LanmeLio.CoolCheck
             return ZoneCheck.UnderLoad(Kinds, Samples, Elapsed, final);
         }
 
-        public System.Collections.Generic.List<int> CpuZones()
+        public List<int> CpuZones()
         {
-            var z = new System.Collections.Generic.List<int>();
+            var z = new List<int>();
             for (int i = 0; i < Kinds.Length; i++) if (Kinds[i] == ZoneKind.Cpu) z.Add(i);
             return z;
         }
 
         /// <summary>Zones whose kind is unknown.</summary>
-        public System.Collections.Generic.List<int> UnknownZones()
+        public List<int> UnknownZones()
         {
-            var z = new System.Collections.Generic.List<int>();
+            var z = new List<int>();
             for (int i = 0; i < Kinds.Length; i++) if (Kinds[i] == ZoneKind.Unknown) z.Add(i);
             return z;
         }
 
         /// <summary>Hottest temperature among the given zones, per sample.</summary>
-        public double[] Temperatures(System.Collections.Generic.List<int> zones)
+        public double[] Temperatures(List<int> zones)
         {
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(Samples, (Sample s) => ZoneCheck.Max(s, zones)));
+            return Samples.Select(s => ZoneCheck.Max(s, zones)).ToArray();
         }
     }
 
@@ -184,9 +183,9 @@ namespace LanmeLio.CoolCheck
             }
         }
 
-        public System.Collections.Generic.List<Item> Findings(HistoryEntry previous)
+        public List<Item> Findings(HistoryEntry previous)
         {
-            var items = new System.Collections.Generic.List<Item>();
+            var items = new List<Item>();
             double len = r.Seconds;
             string fromHz = Sample.Valid(r.StartMhz) ? Fx.GhzUnit(r.StartMhz) : null;
             string toHz = Sample.Valid(r.SustainedMhz) ? Fx.GhzUnit(r.SustainedMhz) : null;
@@ -280,7 +279,7 @@ namespace LanmeLio.CoolCheck
             {
                 // The all-clear appears only if some sample actually had a passive or performance
                 // limit reading, so a PC without those values gets no card.
-                bool known = System.Linq.Enumerable.Any(r.Run.Samples, x => Sample.Valid(x.PassiveLimit) || Sample.Valid(x.PerfLimit));
+                bool known = r.Run.Samples.Any(x => Sample.Valid(x.PassiveLimit) || Sample.Valid(x.PerfLimit));
                 if (known) items.Add(new Item(Tone.Good, "No thermal or power limits reported", "Windows didn't report any thermal or power limit on the processor during the test."));
             }
 
@@ -304,7 +303,7 @@ namespace LanmeLio.CoolCheck
             return items;
         }
 
-        public System.Collections.Generic.List<Item> Recommendations()
+        public List<Item> Recommendations()
         {
             return Laptop ? LaptopAdvice() : DesktopAdvice();
         }
@@ -316,9 +315,9 @@ namespace LanmeLio.CoolCheck
         /// </summary>
         private bool HeatProblem { get { return Problem && (r.Cause == Cause.Heat || r.Cause == Cause.Unknown); } }
 
-        private System.Collections.Generic.List<Item> LaptopAdvice()
+        private List<Item> LaptopAdvice()
         {
-            var items = new System.Collections.Generic.List<Item>();
+            var items = new List<Item>();
             Tone accent = r.Verdict == Verdict.Heavy ? Tone.Bad : (Problem ? Tone.Warn : Tone.Info);
 
             items.Add(new Item(HeatProblem ? accent : Tone.Info, HeatProblem ? "Clean the vents and fans" : "Clean the vents once a year",
@@ -329,7 +328,7 @@ namespace LanmeLio.CoolCheck
                 "After 2–3 years the paste between the processor and the heatsink dries out. Replacing it often lowers temperatures under load noticeably (or have a repair shop do it).")
             { Glyph = HeatProblem ? null : "\uE950" }.WithAction("See thermal paste", "\uE7BF", open(SiteLinks.Go("thermal-paste", null)));
 
-            System.Collections.Generic.Dictionary<string, string> p = inches.HasValue
+            Dictionary<string, string> p = inches.HasValue
                 ? SiteLinks.P("inches", Screens.Inches(inches.Value)) : null;
             Item pad = new Item(Problem ? Tone.Warn : Tone.Info, "Use a cooling pad",
                 "A pad lifts the back of the laptop and pushes extra air into the intake. It's the easiest fix for gaming and long video exports"
@@ -368,9 +367,9 @@ namespace LanmeLio.CoolCheck
             return items;
         }
 
-        private System.Collections.Generic.List<Item> DesktopAdvice()
+        private List<Item> DesktopAdvice()
         {
-            var items = new System.Collections.Generic.List<Item>();
+            var items = new List<Item>();
             Tone accent = r.Verdict == Verdict.Heavy ? Tone.Bad : (Problem ? Tone.Warn : Tone.Info);
 
             items.Add(new Item(HeatProblem ? accent : Tone.Info, HeatProblem ? "Clean the dust filters and heatsink" : "Dust the case twice a year",
@@ -430,9 +429,9 @@ namespace LanmeLio.CoolCheck
         }
 
         /// <summary>Everything measured, in one list. Kept separate from the cards.</summary>
-        public System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> Details()
+        public List<KeyValuePair<string, string>> Details()
         {
-            var pairs = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>();
+            var pairs = new List<KeyValuePair<string, string>>();
             TestRun run = r.Run;
             string dur = Fx.Span(r.Seconds);
             // Null is treated as empty and matches no case; "time" adds no note either.
@@ -467,7 +466,7 @@ namespace LanmeLio.CoolCheck
             return pairs;
         }
 
-        private static System.Collections.Generic.KeyValuePair<string, string> Kv(string k, string v)
-        { return new System.Collections.Generic.KeyValuePair<string, string>(k, v); }
+        private static KeyValuePair<string, string> Kv(string k, string v)
+        { return new KeyValuePair<string, string>(k, v); }
     }
 }
