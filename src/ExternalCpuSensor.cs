@@ -77,7 +77,7 @@ namespace LanmeLio.CoolCheck
             catch (Exception ex)
             {
                 // Log so a failed probe is distinguishable from no sensor at all.
-                Kit.KitProgram.LogError(ex);
+                KitProgram.LogError(ex);
                 // This clears any half-opened HWiNFO mapping, so the next probe starts empty.
                 Reset();
             }

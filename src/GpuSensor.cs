@@ -81,7 +81,7 @@ namespace LanmeLio.CoolCheck
             for (int i = 0; i < PerfDataSize; i += 4) Marshal.WriteInt32(buffer, i, 0);
 
             QueryAdapterInfo q = new QueryAdapterInfo();
-            q.Handle = handle; q.Type = AdapterPerfData; q.Data = buffer; q.DataSize = (uint)PerfDataSize;
+            q.Handle = handle; q.Type = AdapterPerfData; q.Data = buffer; q.DataSize = PerfDataSize;
             if (D3DKMTQueryAdapterInfo(ref q) != 0) return false;
 
             uint fan = (uint)Marshal.ReadInt32(buffer, 48);
